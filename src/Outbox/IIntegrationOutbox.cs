@@ -1,4 +1,5 @@
 /*
+ * Declares one async operation that queues an outgoing message and returns an EnqueueResult.
  * Queueing contract; its implementation returns the existing row for a repeated tenant, partner
  * and event key instead of adding another.
  */

@@ -1,0 +1,9 @@
+namespace Melteria.Integration.Inbound;
+
+/// <summary>The kind of record an inbound message carries.</summary>
+public enum IncomingEventType
+{
+    Patient,
+    Order,
+    OrderService
+}
