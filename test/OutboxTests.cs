@@ -5,6 +5,7 @@ using Melteria.Integration.Args.Outbox;
 using Melteria.Integration.Outbox;
 using Microsoft.EntityFrameworkCore;
 using Volo.Abp.Domain.Repositories;
+using Volo.Abp.Uow;
 using Xunit;
 
 namespace Melteria.Integration.Tests;
@@ -67,6 +68,26 @@ public class OutboxTests : IClassFixture<IntegrationTestApp>
         Assert.True(other.Created);
         Assert.NotEqual(first.Id, other.Id);
         Assert.Single(await RowsAsync(otherTenantId));
+    }
+
+    [Fact]
+    public async Task Enqueue_joins_the_callers_transaction()
+    {
+        var tenantId = Guid.NewGuid();
+        var unitOfWorkManager = _app.Get<IUnitOfWorkManager>();
+
+        using (unitOfWorkManager.Begin(requiresNew: true, isTransactional: true))
+        {
+            await Outbox.EnqueueAsync(Args(tenantId));
+        }
+        Assert.Empty(await RowsAsync(tenantId));
+
+        using (var uow = unitOfWorkManager.Begin(requiresNew: true, isTransactional: true))
+        {
+            await Outbox.EnqueueAsync(Args(tenantId));
+            await uow.CompleteAsync();
+        }
+        Assert.Single(await RowsAsync(tenantId));
     }
 
     [Fact]

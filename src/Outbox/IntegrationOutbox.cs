@@ -1,8 +1,9 @@
 /*
  * Queues an outbound message at most once per tenant, partner and event key. EnqueueAsync first
  * looks for an existing row and, if it finds one, returns its id with Created false. Otherwise it
- * builds the entity and inserts it in a new transactional unit of work. If that insert fails with
- * a database update error, it looks again and returns the row that another caller stored.
+ * builds the entity and inserts it in a transactional unit of work that joins the caller's one, if
+ * any. If that insert fails with a database update error, it looks again and returns the row that
+ * another caller stored.
  */
 using System;
 using System.Threading.Tasks;
@@ -64,10 +65,10 @@ public class IntegrationOutbox : IIntegrationOutbox, ITransientDependency
 
             try
             {
-                // requiresNew gives the insert its own transaction, committed by CompleteAsync
-                // inside this try, so a constraint failure is thrown here where the catch can
-                // handle it.
-                using (var uow = _unitOfWorkManager.Begin(requiresNew: true, isTransactional: true))
+                // The insert joins the caller's transaction, so it commits or rolls back with the
+                // business change; autoSave flushes it inside this try, so a constraint failure is
+                // thrown here where the catch can handle it.
+                using (var uow = _unitOfWorkManager.Begin(requiresNew: false, isTransactional: true))
                 {
                     await _repository.InsertAsync(entity, autoSave: true);
                     await uow.CompleteAsync();
