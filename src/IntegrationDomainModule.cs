@@ -7,7 +7,7 @@ using Volo.Abp.Modularity;
 
 namespace Melteria.Integration;
 
-[DependsOn(typeof(sharedDomainModule), typeof(AbpDddDomainModule), typeof(IntegrationDomainSharedModule))]
+[DependsOn(typeof(SharedDomainModule), typeof(AbpDddDomainModule), typeof(IntegrationDomainSharedModule))]
 public class IntegrationDomainModule : AbpModule
 {
 }

@@ -6,6 +6,6 @@ using Volo.Abp.Modularity;
 
 namespace Melteria.Shared;
 
-public class sharedDomainModule : AbpModule
+public class SharedDomainModule : AbpModule
 {
 }
