@@ -57,7 +57,7 @@ public static class CanonicalJson
             .OrderBy(k => k, StringComparer.Ordinal)
             .Select(k => new KeyValuePair<string, JsonNode>(k, obj[k] is { } child ? Sort(child.DeepClone()) : null))
             .ToList()),
-        JsonArray arr => new JsonArray(arr.Select(child => child is { } c ? Sort(c.DeepClone()) : null).ToArray()!),
+        JsonArray arr => new JsonArray(arr.Select(child => child is { } c ? Sort(c.DeepClone()) : null).ToArray()),
         _ => node?.DeepClone()
     };
 }
