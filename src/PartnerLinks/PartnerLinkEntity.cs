@@ -69,12 +69,12 @@ public class PartnerLinkEntity : Entity<Guid>, IMultiTenant, IHasCreationTime, I
     /// <summary>
     /// Always sets State to Active, so refreshing a link that was marked removed brings it back.
     /// </summary>
-    private void Apply(UpsertPartnerLinkArgs s)
+    private void Apply(UpsertPartnerLinkArgs args)
     {
-        ExternalKey = s.ExternalKey;
-        ParentId = s.ParentId;
+        ExternalKey = args.ExternalKey;
+        ParentId = args.ParentId;
         State = PartnerLinkState.Active;
-        Fingerprint = s.Fingerprint;
-        LastSequence = s.LastSequence;
+        Fingerprint = args.Fingerprint;
+        LastSequence = args.LastSequence;
     }
 }
