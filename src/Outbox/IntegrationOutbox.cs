@@ -77,7 +77,7 @@ public class IntegrationOutbox : IIntegrationOutbox, ITransientDependency
             }
             catch (DbUpdateException)
             {
-                // A concurrent enqueue won the unique (Partner, EventKey) — return the existing row.
+                // A concurrent enqueue won the unique (TenantId, Partner, EventKey) — return the existing row.
                 var raced = await FindAsync(args);
                 // No matching row means the failure was not a duplicate, so the original exception
                 // is rethrown.
